@@ -32,8 +32,8 @@ echo, >> upgrade_log.txt
 echo del UnityPlayer.dll >> upgrade_log.txt
 del UnityPlayer.dll >> upgrade_log.txt
 echo, >> upgrade_log.txt
-echo copy .\AttensiLauncher_Data\modules modules >> upgrade_log.txt
-copy .\AttensiLauncher_Data\modules modules >> upgrade_log.txt
+echo copy .\GarriliaLauncher_Data\modules modules >> upgrade_log.txt
+copy .\GarriliaLauncher_Data\modules modules >> upgrade_log.txt
 echo, >> upgrade_log.txt
 echo rd GarriliaLauncher_Data /S /Q >> upgrade_log.txt
 rd GarriliaLauncher_Data /S /Q >> upgrade_log.txt
@@ -44,14 +44,14 @@ echo, >> upgrade_log.txt
 echo rd ""{5}"" /S /Q >> upgrade_log.txt
 rd ""{5}"" /S /Q >> upgrade_log.txt
 echo, >> upgrade_log.txt
-echo copy modules .\AttensiLauncher_Data\modules >> upgrade_log.txt
-copy modules .\AttensiLauncher_Data\modules >> upgrade_log.txt
+echo copy modules .\GarriliaLauncher_Data\modules >> upgrade_log.txt
+copy modules .\GarriliaLauncher_Data\modules >> upgrade_log.txt
 echo, >> upgrade_log.txt
 echo del modules >> upgrade_log.txt
 del modules >> upgrade_log.txt
 echo, >> upgrade_log.txt
-echo start """" ""{4}\AttensiLauncher.exe"" {6} >> upgrade_log.txt
-start """" ""{4}\AttensiLauncher.exe"" {6} >> upgrade_log.txt
+echo start """" ""{4}\GarriliaLauncher.exe"" {6} >> upgrade_log.txt
+start """" ""{4}\GarriliaLauncher.exe"" {6} >> upgrade_log.txt
 (goto) 2>nul & del ""%~f0""",
                 chcpPath,
                 pingPath,

@@ -1,3 +1,4 @@
+using UnityEngine;
 using UnityEngine.Events;
 
 namespace Launcher.Utils
@@ -9,6 +10,16 @@ namespace Launcher.Utils
             if (uAction == null)
                 return;
             uAction();
+        }
+
+        public static string C(this string text, Color color)
+        {
+            return "<color=#" + ColorUtility.ToHtmlStringRGB(color) + ">" + text + "</color>";
+        }
+
+        public static string B(this string text)
+        {
+            return "<b>" + text + "</b>";
         }
     }
 }

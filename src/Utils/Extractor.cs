@@ -70,10 +70,10 @@ namespace Launcher.Utils
             }
         }
 
-        public static void ExtractFile(string fileName, string destination, UnityAction onComplete, UnityAction onException)
+        public static void ExtractFile(string fileName, string destination, UnityAction onSuccess, UnityAction onFailure)
         {
             LastExtractDestination = destination;
-            s_onException = onException;
+            s_onException = onFailure;
 
             var fastZip = new FastZip(DefaultEvents)
             {
@@ -84,7 +84,7 @@ namespace Launcher.Utils
             UnityAction onCompleteProxy = () =>
             {
                 s_onException = null;
-                onComplete.SafeInvoke();
+                onSuccess.SafeInvoke();
             };
 
             try

@@ -1,0 +1,9 @@
+namespace Launcher.Utils
+{
+    public enum DownloadMode
+    {
+        Normal,
+        Test,
+        NoCdn
+    }
+}
