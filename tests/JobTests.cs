@@ -81,6 +81,7 @@ namespace Launcher.Tests
             run.Type();
             var output = run.WaitForExit();
 
+            Assert.Contains("[ModuleTitle] " + Texts.DefaultModuleTitle, output);
             Assert.Contains("[ModuleTitle] " + Texts.DownloadFailed + " (error code 1)", output);
             Assert.Contains("Error: (404) HTTP/1.1 404 Not Found", output);
         }
