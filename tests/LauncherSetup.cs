@@ -92,13 +92,11 @@ namespace Launcher.Tests
         public List<Module> ReadModules() => XmlConverter.Deserialize<List<Module>>(File.ReadAllText(ModulesFile));
 
         /// <summary>
-        /// The started file's lines once the module has run, empty when it doesn't within a few seconds.
+        /// The started file's lines. A run ends when the module it started has ended too, since the module
+        /// keeps the launcher's standard output open.
         /// </summary>
         public string[] Started()
         {
-            for (var i = 0; i < 50 && !File.Exists(StartedFile); i++)
-                Thread.Sleep(100);
-            Thread.Sleep(100);
             return File.Exists(StartedFile) ? File.ReadAllLines(StartedFile) : new string[0];
         }
 
