@@ -134,6 +134,9 @@ namespace Launcher
             if (!isPatchModeEnabled)
                 SendHasStartedWebRequest(CommandLineArguments.ModuleArgumentsString);
 
+            if (isOfflineModeEnabled)
+                return;
+
             Debug.Log("Launcher module: ".C(C.Green) + moduleVault.LauncherModule.ToString().C(C.DarkOrange));
 
             if (isPatchModeEnabled)
@@ -655,6 +658,8 @@ namespace Launcher
             }
 
             Debug.LogWarning("Module extraction failed! Redownloading to try again.");
+            if (isPatchModeEnabled)
+                moduleStack.Push(currentSimModule);
             OpenModuleVersionsFile();
         }
 
@@ -898,7 +903,7 @@ namespace Launcher
 
             Debug.Log("PATCH " + patchString);
 
-            var request = new UnityWebRequest(patchString, UnityWebRequest.kHttpVerbPATCH);
+            using var request = new UnityWebRequest(patchString, UnityWebRequest.kHttpVerbPATCH);
             request.SetRequestHeader("Content-Type", "application/json");
             request.SetRequestHeader("API-Token", "YOUR_API_TOKEN");
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Runtime.Serialization;
@@ -95,6 +96,36 @@ namespace Launcher.Tests
 
             Assert.Equal(new Version(1, 4, 0), locks.GetCompanyLock("c2").GetVersion());
             Assert.Null(locks.GetCompanyLock("c3"));
+        }
+
+        [Fact]
+        public void DispatcherRunsAnActionQueuedByADispatchedActionOnTheNextFrame()
+        {
+            var dispatcher = new Dispatcher();
+            var ran = new List<string>();
+            dispatcher.InvokeAction(() => { ran.Add("first"); dispatcher.InvokeAction(() => ran.Add("second")); });
+            var update = typeof(Dispatcher).GetMethod("Update", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+
+            update.Invoke(dispatcher, null);
+            Assert.Equal(new[] { "first" }, ran);
+            update.Invoke(dispatcher, null);
+            Assert.Equal(new[] { "first", "second" }, ran);
+        }
+
+        [Fact]
+        public void AbortAllDownloadsReachesTheRestartedModuleDownloads()
+        {
+            Paths.CachePaths();
+            var downloader = new Downloader();
+            downloader.Initialize(DownloadMode.Normal, DownloadMode.Normal);
+            var module = new Module("c1", "m1");
+
+            downloader.StartModuleVersionsDownload(module);
+            downloader.StartModuleDownload(module, "1.0.0", "");
+            Assert.True(downloader.AnyInProgressDownload);
+            downloader.AbortAllDownloads();
+
+            Assert.Equal(("Aborted", "Aborted"), (downloader.ModuleVersionsDownload.Text, downloader.ModuleDownload.Text));
         }
 
         [Fact]

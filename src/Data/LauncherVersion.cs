@@ -70,8 +70,9 @@ namespace Launcher.Data
 		{
 			MajorVersion = version.Major;
 			MinorVersion = version.Minor;
-			// System.Version calls the third part Build, so "1.4.2" shows as v1.4.2.
-			PatchVersion = version.Build;
+			// System.Version calls the third part Build, -1 when absent, so "1.4.2" shows as v1.4.2 and
+			// "1.4" as v1.4.0.
+			PatchVersion = System.Math.Max(version.Build, 0);
 
 			if(updateGUI)
 				UpdateGUI();

@@ -138,9 +138,8 @@ namespace Launcher.Data
 				return;
 			}
 
-			// A version must be above 0.0, so the default 0.0.0 counts as unset and nothing is
-			// written.
-			if(!(LocalVersion > new Version(0, 0)))
+			// A version must be above 0.0.0, so the default counts as unset and nothing is written.
+			if(!(LocalVersion > new Version(0, 0, 0)))
 			{
 				Debug.LogWarning("Can't write json to disk, local version not set!");
 				return;
@@ -175,7 +174,7 @@ namespace Launcher.Data
 				return;
 			}
 
-			if(!(LocalVersion > new Version(0, 0)))
+			if(!(LocalVersion > new Version(0, 0, 0)))
 			{
 				Debug.LogWarning("Can't write xml to disk, local version not set!");
 				return;

@@ -18,16 +18,19 @@ namespace Launcher.Utils
 
         private void Update()
         {
+            UnityAction[] actions;
             lock (pendingActions)
             {
                 if (pendingActions.Count == 0)
                     return;
 
-                foreach (var action in pendingActions)
-                {
-                    action.SafeInvoke();
-                }
+                actions = pendingActions.ToArray();
                 pendingActions.Clear();
+            }
+
+            foreach (var action in actions)
+            {
+                action.SafeInvoke();
             }
         }
     }

@@ -73,7 +73,7 @@ namespace Launcher.Utils
 
         public void StartModuleVersionsDownload(Data.Module module)
         {
-            moduleVersionsDownload = new DownloadOperation("Module Versions");
+            allDownloads[Array.IndexOf(allDownloads, moduleVersionsDownload)] = moduleVersionsDownload = new DownloadOperation("Module Versions");
             StartCoroutine(DownloadModuleVersions(module));
         }
 
@@ -91,7 +91,7 @@ namespace Launcher.Utils
 
         public void StartModuleDownload(Data.Module module, string versionString, string statusText)
         {
-            moduleDownload = new DownloadOperation("Module");
+            allDownloads[Array.IndexOf(allDownloads, moduleDownload)] = moduleDownload = new DownloadOperation("Module");
             downloadStatusText = statusText;
             StartCoroutine(DownloadModule(module, versionString));
         }

@@ -42,6 +42,7 @@ namespace Launcher.Utils
         {
             LastExtractDestination = destination;
             s_onException = onException;
+            s_abort = false;
 
             var fastZip = new FastZip(DefaultEvents)
             {
@@ -74,6 +75,7 @@ namespace Launcher.Utils
         {
             LastExtractDestination = destination;
             s_onException = onFailure;
+            s_abort = false;
 
             var fastZip = new FastZip(DefaultEvents)
             {
