@@ -23,9 +23,10 @@ namespace Launcher.Tests
             using var setup = new LauncherSetup();
             setup.Serve(ModuleFiles + "config.xml", string.Format(Config, ""));
             File.WriteAllBytes(Path.Combine(setup.Cdn, ModuleFiles, "icon.png"), Icon);
-            setup.ServeModule("1.2.0");
+            setup.ServeModule("1.2.0", filler: 500_000); // half a second, so the icon is in before the module starts
+            using var run = new Run(setup, new[] { "c1", "m1", "a=1&b=2" }, "1000000", null);
 
-            var output = setup.Run("c1", "m1", "a=1&b=2");
+            var output = run.WaitForExit();
 
             Assert.Contains("[ModuleTitle] Fire safety", output);
             Assert.Contains("[ModuleDescription] Leave the building.", output);
@@ -46,9 +47,11 @@ namespace Launcher.Tests
             var iconPath = Path.Combine(setup.InstallFolder, "Temp/Company/Launcher/c1/m1/icon.png");
             Directory.CreateDirectory(Path.GetDirectoryName(iconPath));
             File.WriteAllBytes(iconPath, Icon);
-            setup.Serve(ModuleFiles + "win/Versions.xml", "<Versions><Version Type=\"standalone\">1.2.0</Version></Versions>");
+            // Half a second of padding, so the metadata is in before the module starts.
+            setup.Serve(ModuleFiles + "win/Versions.xml", "<Versions>" + new string(' ', 500_000) + "<Version Type=\"standalone\">1.2.0</Version></Versions>");
+            using var run = new Run(setup, new[] { "c1", "m1" }, "1000000", null);
 
-            var output = setup.Run("c1", "m1");
+            var output = run.WaitForExit();
 
             Assert.Contains("No module update found.", output);
             Assert.DoesNotContain("DownloadModule:", output);
