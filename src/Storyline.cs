@@ -903,7 +903,7 @@ namespace Launcher
 
             Debug.Log("PATCH " + patchString);
 
-            using var request = new UnityWebRequest(patchString, UnityWebRequest.kHttpVerbPATCH);
+            using var request = new UnityWebRequest(patchString, "PATCH");
             request.SetRequestHeader("Content-Type", "application/json");
             request.SetRequestHeader("API-Token", "YOUR_API_TOKEN");
 

@@ -13,7 +13,6 @@ namespace UnityEngine.Networking
     public class UnityWebRequest : IDisposable
     {
         public const string kHttpVerbGET = "GET";
-        public const string kHttpVerbPATCH = "PATCH";
 
         private static readonly HttpClient s_client = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
 
