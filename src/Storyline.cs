@@ -248,15 +248,15 @@ namespace Launcher
                 return;
             }
 
-            var withVersion = versions.GetLatestVersion("launcher");
+            var latestVersionEntry = versions.GetLatestVersion("launcher");
 
-            if (withVersion == null)
+            if (latestVersionEntry == null)
             {
                 OpenModuleVersionsFile();
                 return;
             }
 
-            var latestVersion = withVersion.GetVersion();
+            var latestVersion = latestVersionEntry.GetVersion();
             bool shouldUpdate;
             Version lockedVersion = null;
             if (companyLocks != null)
@@ -399,15 +399,15 @@ namespace Launcher
                 return;
             }
 
-            var withVersion = versions.GetLatestVersion("standalone");
+            var latestVersionEntry = versions.GetLatestVersion("standalone");
 
-            if (withVersion == null)
+            if (latestVersionEntry == null)
             {
                 OnModuleVersionsDownloadFailed(errorCode: 3);
                 return;
             }
 
-            var latestVersion = withVersion.GetVersion();
+            var latestVersion = latestVersionEntry.GetVersion();
             var shouldUpdate = latestVersion != currentSimModule.LocalVersion ||
                                !CurrentModuleMatchesDownloadMode();
 
@@ -842,8 +842,8 @@ namespace Launcher
             var offlineModuleLibraryPath = Paths.GetModuleInstallPath(moduleKey);
             if (!Directory.Exists(offlineModuleLibraryPath))
             {
-                var offlineModuleNotFoundPath = ErrorCodes.AppendErrorCode(Texts.CouldNotStartOfflineSim, 7);
-                FeedbackAssistant.SetModuleText(offlineModuleNotFoundPath, true, true);
+                var offlineModuleNotFoundText = ErrorCodes.AppendErrorCode(Texts.CouldNotStartOfflineSim, 7);
+                FeedbackAssistant.SetModuleText(offlineModuleNotFoundText, true, true);
                 SetExitButtonActive(true);
                 return;
             }
@@ -852,8 +852,8 @@ namespace Launcher
             var executable = files.FirstOrDefault(f => f.EndsWith(".exe"));
             if (string.IsNullOrEmpty(executable))
             {
-                var noExecutable = ErrorCodes.AppendErrorCode(Texts.CouldNotStartOfflineSim, 8);
-                FeedbackAssistant.SetModuleText(noExecutable, true, true);
+                var noExecutableText = ErrorCodes.AppendErrorCode(Texts.CouldNotStartOfflineSim, 8);
+                FeedbackAssistant.SetModuleText(noExecutableText, true, true);
                 SetExitButtonActive(true);
                 return;
             }
