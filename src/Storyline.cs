@@ -695,7 +695,7 @@ namespace Launcher
 
         private void LaunchModule()
         {
-            Debug.Log(("LaunchModule()".C(C.HotPink)).B());
+            Debug.Log("LaunchModule()".C(C.HotPink).B());
 
             var canLaunch = moduleVault.VerifyModuleIsLaunchable(ref currentSimModule);
             if (!canLaunch)

@@ -103,7 +103,7 @@ namespace Launcher.Data
 		{
 			JSONObject jsonObject = new JSONObject(JSONObject.Type.Object);
 
-			jsonObject.AddField(aliasVersion, (float)Version);
+			jsonObject.AddField(aliasVersion, Version);
 			jsonObject.AddField(aliasName, Title);
 			jsonObject.AddField(aliasDescription, Description);
 			jsonObject.AddField(aliasIconMD5, IconMD5);

@@ -338,7 +338,7 @@ namespace Launcher.Utils
                 return;
 
             var receivedSinceLastTime = loggedDownload.downloadedBytes - lastBytes;
-            var bytesPerSecond = (float) receivedSinceLastTime / (float) (diff.TotalMilliseconds / 1000.0);
+            var bytesPerSecond = receivedSinceLastTime / (float) (diff.TotalMilliseconds / 1000.0);
             if (bytesPerSecond < 1.0f)
                 return;
 
